@@ -1,0 +1,147 @@
+using Microsoft.Toolkit.Mvvm.Messaging;
+using System;
+using System.Collections.Specialized;
+using System.IO;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading;
+
+namespace FlexNetWatcher
+{
+    class GTUpdateQuestion
+    {
+        public string Title { get; set; }
+        public string Message { get; set; }
+
+        public GTUpdateQuestion(string _title, string _message)
+        {
+            Title = _title;
+            Message = _message;
+        }
+    }
+
+    class GTMessage
+    {
+        public string Title { get; set; }
+        public string Message { get; set; }
+
+        public GTMessage(string _title, string _message)
+        {
+            Title = _title;
+            Message = _message;
+        }
+    }
+
+    class GTupdater
+    {
+        /// <summary>
+        /// The existence of this file alone is the opt-in flag for update checks. Its content is
+        /// never read.
+        /// </summary>
+        static readonly string path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\GALRORA\GENIUS_TOOLS_FlexNetWatcher_update.txt";
+
+        public bool IsActive
+        {
+            get { return File.Exists(path); }
+            set
+            {
+                if (value)
+                {
+                    using (File.Create(path))
+                    { }
+                }
+                else
+                    File.Delete(path);
+            }
+        }
+
+        /// <summary>
+        /// Constructing an instance starts a check at once when the flag file exists.
+        /// </summary>
+        public GTupdater()
+        {
+            StartCheck();
+        }
+
+        public void StartCheck()
+        {
+            if (IsActive)
+            {
+                // The check runs on a background thread, so the network call never blocks the
+                // caller and the thread does not keep the process alive at exit.
+                Thread thread = new Thread(this.DoWork);
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.IsBackground = true;
+                thread.Start();
+            }
+        }
+
+        void DoWork()
+        {
+            StringBuilder anon = new StringBuilder();
+            bool update = false;
+
+            // The id is made of the physical addresses of all adapters, each followed by a dot.
+            // Empty addresses and one fixed value are skipped.
+            foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces())
+            {
+                PhysicalAddress adr = nic.GetPhysicalAddress();
+                if (adr.ToString() != "00000000000000E0" && adr.ToString() != "")
+                    anon.Append(adr?.ToString() + ".");
+            }
+
+            // Any network or parse failure leaves update false, so no question is sent.
+            try
+            {
+                var _Version = typeof(GTupdater).Assembly.GetName().Version;
+                using (WebClient client = new WebClient())
+                {
+                    NameValueCollection values = new NameValueCollection();
+                    values.Add("id", anon.ToString());
+                    values.Add("version", _Version.Major + "." + _Version.Minor + "." + _Version.Build + "." + _Version.Revision);
+
+                    var result = client.DownloadData(String.Format("https://mp.example/FlexNetWatcherUpdate.php?id={0}&version={1}.{2}.{3}.{4}", anon, _Version.Major, _Version.Minor, _Version.Build, _Version.Revision));
+                    // The reply must hold at least four dot-separated numbers. With fewer parts,
+                    // or a non-numeric part, update stays false.
+                    var _versions = Encoding.UTF8.GetString(result).Split('.');
+
+                    if (_versions.Length >= 4 && int.TryParse(_versions[0], out var _V))
+                    {
+                        if (_Version.Major == _V)
+                        {
+                            if (int.TryParse(_versions[1], out _V))
+                            {
+                                if (_Version.Minor == _V)
+                                {
+                                    if (int.TryParse(_versions[2], out _V))
+                                    {
+                                        if (_Version.Build == _V)
+                                        {
+                                            if (int.TryParse(_versions[3], out _V))
+                                                update = (_Version.Revision < _V);
+                                        }
+                                        else
+                                            update = (_Version.Build < _V);
+                                    }
+                                }
+                                else
+                                    update = (_Version.Minor < _V);
+                            }
+                        }
+                        else
+                            update = (_Version.Major < _V);
+                    }
+                }
+            }
+
+            catch (Exception e)
+            { }
+
+            // Only a strictly newer version posts the question to the default messenger.
+            if (update)
+                WeakReferenceMessenger.Default.Send(new GTUpdateQuestion("Update available!", "There is a new version available. Do you want to update?"));
+        }
+    }
+}
