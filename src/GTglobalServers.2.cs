@@ -1,6 +1,6 @@
 using FlexNetWatcher.Properties;
 using Microsoft.AspNetCore.SignalR.Client;
-using Microsoft.Toolkit.Mvvm.Messaging;
+using CommunityToolkit.Mvvm.Messaging;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
