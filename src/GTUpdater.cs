@@ -58,6 +58,14 @@ namespace FlexNetWatcher
         }
 
         /// <summary>
+        /// The address that the update check asks.
+        /// </summary>
+        public string UpdateUrl
+        {
+            get { return "https://mp.example/FlexNetWatcherUpdate.php"; }
+        }
+
+        /// <summary>
         /// Constructing an instance starts a check at once when the flag file exists.
         /// </summary>
         public GTupdater()
@@ -102,7 +110,7 @@ namespace FlexNetWatcher
                     values.Add("id", anon.ToString());
                     values.Add("version", _Version.Major + "." + _Version.Minor + "." + _Version.Build + "." + _Version.Revision);
 
-                    var result = client.DownloadData(String.Format("https://mp.example/FlexNetWatcherUpdate.php?id={0}&version={1}.{2}.{3}.{4}", anon, _Version.Major, _Version.Minor, _Version.Build, _Version.Revision));
+                    var result = client.DownloadData(String.Format("{0}?id={1}&version={2}.{3}.{4}.{5}", UpdateUrl, anon, _Version.Major, _Version.Minor, _Version.Build, _Version.Revision));
                     // The reply must hold at least four dot-separated numbers. With fewer parts,
                     // or a non-numeric part, update stays false.
                     var _versions = Encoding.UTF8.GetString(result).Split('.');
