@@ -175,8 +175,8 @@ namespace FlexNetWatcher
                 _connection = new HubConnectionBuilder()
                     .WithUrl(string.Format("{0}/satInfo", GtsMainServerUrl.TrimEnd('/')), options =>
                     {
-                        // Add API key header (hardcoded)
-                        options.Headers.Add("X-GT-ApiKey", "<API_KEY>");
+                        // The API key header that the GTS main server expects.
+                        options.Headers.Add(GTSecurityConsts.ApiKeyHeaderName, GTSecurityConsts.SignalRApiKey);
                     })
                     .Build();
 

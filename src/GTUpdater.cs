@@ -58,11 +58,15 @@ namespace FlexNetWatcher
         }
 
         /// <summary>
-        /// The address that the update check asks.
+        /// The address that the update check asks: the setting UpdateUrl, else the update site.
         /// </summary>
         public string UpdateUrl
         {
-            get { return "https://mp.example/FlexNetWatcherUpdate.php"; }
+            get
+            {
+                var config = GTConfiguration.GetConfig();
+                return config["UpdateUrl"] == null ? "https://mp.example/FlexNetWatcherUpdate.php" : config["UpdateUrl"].Value;
+            }
         }
 
         /// <summary>
