@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
@@ -80,12 +81,18 @@ namespace FlexNetWatcher
             if (error == null)
             {
                 var usage = lines.Select(l => _usersOf.Match(l)).Where(m => m.Success).ToList();
-                var texts = Features.Split(',').Select(f => f.Trim()).Where(f => f != "").Select(f =>
+                var texts = new List<string>();
+                foreach (string f in Features.Split(',').Select(f => f.Trim()).Where(f => f != ""))
                 {
                     Match m = usage.FirstOrDefault(u => u.Groups[1].Value == f);
-                    if (m == null) { failure = true; return f + ": not listed"; }
-                    return string.Format("{0}: {1} of {2} licenses in use", f, m.Groups[3].Value, m.Groups[2].Value);
-                });
+                    if (m == null)
+                    {
+                        failure = true;
+                        texts.Add(f + ": not listed");
+                    }
+                    else
+                        texts.Add(string.Format("{0}: {1} of {2} licenses in use", f, m.Groups[3].Value, m.Groups[2].Value));
+                }
                 status = string.Join("; ", texts);
             }
 
