@@ -172,7 +172,9 @@ namespace FlexNetWatcher
             _receivedResponse = false;
             try
             {
-                _connection = new HubConnectionBuilder()
+                // The connection of an earlier check is stopped before it is replaced.
+                _connection?.StopAsync();
+                HubConnection connection = _connection = new HubConnectionBuilder()
                     .WithUrl(string.Format("{0}/satInfo", GtsMainServerUrl.TrimEnd('/')), options =>
                     {
                         // The API key header that the GTS main server expects.
@@ -182,11 +184,11 @@ namespace FlexNetWatcher
 
                 // This blocks until the hub connection is up. A failure here is caught below and
                 // marks the main server unreachable.
-                _connection.StartAsync().ConfigureAwait(true).GetAwaiter().GetResult();
+                connection.StartAsync().ConfigureAwait(true).GetAwaiter().GetResult();
                 // The handler is registered before GetSatellitesInfo is invoked so that the reply
                 // is not dropped.
-                _connection.On<string>("ReceiveSatellitesInfo", OnReceiveSatellitesInfo);
-                _connection.InvokeAsync("GetSatellitesInfo");
+                connection.On<string>("ReceiveSatellitesInfo", satInfo => OnReceiveSatellitesInfo(connection, satInfo));
+                connection.InvokeAsync("GetSatellitesInfo");
 
                 SetMouseCursor(Cursors.Wait);
                 CheckGtsMainReachable();
@@ -253,10 +255,10 @@ namespace FlexNetWatcher
             }
         }
 
-        private void OnReceiveSatellitesInfo(string satInfo)
+        private void OnReceiveSatellitesInfo(HubConnection connection, string satInfo)
         {
             SetMouseCursor(null);
-            _connection.StopAsync();
+            connection.StopAsync();
             // Setting this stops the pending timeout check from raising the unreachable warning.
             _receivedResponse = true;
 
@@ -335,9 +337,9 @@ namespace FlexNetWatcher
             {
                 if (x.URL != "")
                 {
-                    // The same url and features pair is written only once. The trailing "|"
-                    // matches what the loader expects.
-                    if (!serv.Contains(x.URL + ";" + x.Features + "|"))
+                    // The same url and features pair is written only once: a whole entry is matched,
+                    // not a suffix of another. The trailing "|" matches what the loader expects.
+                    if (!("|" + serv).Contains("|" + x.URL + ";" + x.Features + "|"))
                     {
                         serv += x.URL + ";" + x.Features + "|";
                     }

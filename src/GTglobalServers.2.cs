@@ -254,17 +254,19 @@ namespace FlexNetWatcher
 
             try
             {
-                _connection = new HubConnectionBuilder()
+                // The connection of an earlier query is stopped before it is replaced.
+                _connection?.StopAsync();
+                var connection = _connection = new HubConnectionBuilder()
                     .WithUrl($"{GtsMainServerUrl.TrimEnd('/')}/satInfo")
                     .Build();
-                _connection.StartAsync()
+                connection.StartAsync()
                     .ConfigureAwait(true);
 
                 // The handler is registered on each new connection. The response handler stops
                 // that connection.
-                _connection.On<string>("ReceiveSatellitesInfo", OnReceiveSatellitesInfo);
+                connection.On<string>("ReceiveSatellitesInfo", satInfo => OnReceiveSatellitesInfo(connection, satInfo));
 
-                _connection.InvokeAsync("GetSatellitesInfo");
+                connection.InvokeAsync("GetSatellitesInfo");
                 SetMouseCursor(Cursors.Wait);
                 // After 15 s with no response, the server is marked unreachable and the wait
                 // cursor is cleared.
@@ -277,10 +279,10 @@ namespace FlexNetWatcher
                 _receivedResponse = false;
             }
         }
-        private void OnReceiveSatellitesInfo(string satInfo)
+        private void OnReceiveSatellitesInfo(HubConnection connection, string satInfo)
         {
             SetMouseCursor(null);
-            _connection.StopAsync();
+            connection.StopAsync();
             _receivedResponse = true;
 
             GTDispatcherHelper.CheckBeginInvokeOnUI(new Action(() =>
@@ -338,13 +340,20 @@ namespace FlexNetWatcher
             {
                 try
                 {
-                    // All servers share one try, so an exception on one server skips the rest, and
-                    // LastCheck is still updated.
+                    // Each server has its own try, so an exception on one server marks that server
+                    // failed and the rest are still checked.
                     foreach (GTserver s in Servers)
                     {
                         if (s.URL != "")
                         {
-                            s.RequestServer(exepath, true);
+                            try
+                            {
+                                s.RequestServer(exepath, true);
+                            }
+                            catch (Exception)
+                            {
+                                s.Failure = true;
+                            }
                         }                        
                     }
                 }
@@ -422,9 +431,9 @@ namespace FlexNetWatcher
             string temp = "";
             foreach (var s in Servers)
             {
-                // Duplicates are dropped by matching the exact "url;features|" text, and entries
-                // with an empty URL are never saved.
-                if ((s.URL != "") && !temp.Contains(s.URL + ";" + s.Features + "|"))
+                // Duplicates are dropped by matching a whole "url;features|" entry, not a suffix of
+                // another, and entries with an empty URL are never saved.
+                if ((s.URL != "") && !("|" + temp).Contains("|" + s.URL + ";" + s.Features + "|"))
                 {
                     temp = temp + s.URL + ";" + s.Features + "|";
                 }
