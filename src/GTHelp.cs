@@ -23,7 +23,7 @@ namespace FlexNetWatcher
 
                 Process.Start(path);
             }
-            catch (Exception _e)
+            catch (Exception)
             { }
         }
     }

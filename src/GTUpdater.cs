@@ -148,7 +148,7 @@ namespace FlexNetWatcher
                 }
             }
 
-            catch (Exception e)
+            catch (Exception)
             { }
 
             // Only a strictly newer version posts the question to the default messenger.
