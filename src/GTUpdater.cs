@@ -1,10 +1,8 @@
 using CommunityToolkit.Mvvm.Messaging;
 using System;
-using System.Collections.Specialized;
 using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
@@ -107,43 +105,39 @@ namespace FlexNetWatcher
             // Any network or parse failure leaves update false, so no question is sent.
             try
             {
-                var _Version = typeof(GTupdater).Assembly.GetName().Version;
+                var version = typeof(GTupdater).Assembly.GetName().Version;
                 using (WebClient client = new WebClient())
                 {
-                    NameValueCollection values = new NameValueCollection();
-                    values.Add("id", anon.ToString());
-                    values.Add("version", _Version.Major + "." + _Version.Minor + "." + _Version.Build + "." + _Version.Revision);
-
-                    var result = client.DownloadData(String.Format("{0}?id={1}&version={2}.{3}.{4}.{5}", UpdateUrl, anon, _Version.Major, _Version.Minor, _Version.Build, _Version.Revision));
+                    var result = client.DownloadData(String.Format("{0}?id={1}&version={2}.{3}.{4}.{5}", UpdateUrl, anon, version.Major, version.Minor, version.Build, version.Revision));
                     // The reply must hold at least four dot-separated numbers. With fewer parts,
                     // or a non-numeric part, update stays false.
-                    var _versions = Encoding.UTF8.GetString(result).Split('.');
+                    var parts = Encoding.UTF8.GetString(result).Split('.');
 
-                    if (_versions.Length >= 4 && int.TryParse(_versions[0], out var _V))
+                    if (parts.Length >= 4 && int.TryParse(parts[0], out var number))
                     {
-                        if (_Version.Major == _V)
+                        if (version.Major == number)
                         {
-                            if (int.TryParse(_versions[1], out _V))
+                            if (int.TryParse(parts[1], out number))
                             {
-                                if (_Version.Minor == _V)
+                                if (version.Minor == number)
                                 {
-                                    if (int.TryParse(_versions[2], out _V))
+                                    if (int.TryParse(parts[2], out number))
                                     {
-                                        if (_Version.Build == _V)
+                                        if (version.Build == number)
                                         {
-                                            if (int.TryParse(_versions[3], out _V))
-                                                update = (_Version.Revision < _V);
+                                            if (int.TryParse(parts[3], out number))
+                                                update = (version.Revision < number);
                                         }
                                         else
-                                            update = (_Version.Build < _V);
+                                            update = (version.Build < number);
                                     }
                                 }
                                 else
-                                    update = (_Version.Minor < _V);
+                                    update = (version.Minor < number);
                             }
                         }
                         else
-                            update = (_Version.Major < _V);
+                            update = (version.Major < number);
                     }
                 }
             }
