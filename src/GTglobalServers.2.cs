@@ -200,20 +200,20 @@ namespace FlexNetWatcher
             }
 
             _init = true;
-            var cts1 = new CancellationTokenSource();
+            var ctsServerFeedback = new CancellationTokenSource();
             // The first check runs immediately, then every 14400 s (4 h) while Active.
             RT(() =>
             {
                 UpdateServerFeedback();
-            }, 14400, cts1.Token);
+            }, 14400, ctsServerFeedback.Token);
 
-            var cts2 = new CancellationTokenSource();
+            var ctsGtsSatellites = new CancellationTokenSource();
             // GtsCheckInterval is re-read on every pass, so a changed interval takes effect after
             // the current wait.
             RTGts(() =>
             {
                 UpdateGtsSatellites();
-            }, cts2.Token);
+            }, ctsGtsSatellites.Token);
         }
 
         /// <summary>
@@ -234,10 +234,10 @@ namespace FlexNetWatcher
 
         private void SetMouseCursor(Cursor c)
         {
-            GTDispatcherHelper.CheckBeginInvokeOnUI(new Action(() =>
+            GTDispatcherHelper.CheckBeginInvokeOnUI(() =>
             {
                 Mouse.OverrideCursor = c;
-            }));
+            });
         }
         public void UpdateGtsSatellites()
         {
@@ -285,10 +285,10 @@ namespace FlexNetWatcher
             connection.StopAsync();
             _receivedResponse = true;
 
-            GTDispatcherHelper.CheckBeginInvokeOnUI(new Action(() =>
+            GTDispatcherHelper.CheckBeginInvokeOnUI(() =>
             {
                 Satellites.Clear();
-            }));
+            });
 
             // An empty or "null" payload leaves the satellite list cleared.
             if (string.IsNullOrWhiteSpace(satInfo))
@@ -310,7 +310,7 @@ namespace FlexNetWatcher
                 satInfoObjs.Add(JsonConvert.DeserializeObject<GTSatellite>(itemInfo));
             }
 
-            GTDispatcherHelper.CheckBeginInvokeOnUI(new Action(() =>
+            GTDispatcherHelper.CheckBeginInvokeOnUI(() =>
             {
                 foreach (var satInfoObj in satInfoObjs)
                 {
@@ -323,7 +323,7 @@ namespace FlexNetWatcher
                     GtsHasWarning = true;
                     WeakReferenceMessenger.Default.Send(new GTMessage("Warning", "Satellites have warnings."));
                 }
-            }));
+            });
         }
 
         public void UpdateServerFeedback()
