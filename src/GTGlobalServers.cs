@@ -144,10 +144,10 @@ namespace FlexNetWatcher
             _ctsServerFeedback = new CancellationTokenSource();
             // 14400 seconds is four hours between lmutil checks. The first check runs immediately
             // because the loop acts before it waits.
-            RT(() => { UpdateServerFeedback(); }, 14400, _ctsServerFeedback.Token);
+            RunRepeatedly(() => { UpdateServerFeedback(); }, 14400, _ctsServerFeedback.Token);
 
             _ctsGtsSatellites = new CancellationTokenSource();
-            RTGts(() => { UpdateGtsSatellites(); }, _ctsGtsSatellites.Token);
+            RunRepeatedlyGts(() => { UpdateGtsSatellites(); }, _ctsGtsSatellites.Token);
         }
 
         ~GTGlobalServers()
@@ -295,7 +295,7 @@ namespace FlexNetWatcher
             });
         }
 
-        private static void RT(Action action, int seconds, CancellationToken token)
+        private static void RunRepeatedly(Action action, int seconds, CancellationToken token)
         {
             if (action == null) return;
 
@@ -313,7 +313,7 @@ namespace FlexNetWatcher
             });
         }
 
-        private void RTGts(Action action, CancellationToken token)
+        private void RunRepeatedlyGts(Action action, CancellationToken token)
         {
             if (action == null) return;
 

@@ -202,7 +202,7 @@ namespace FlexNetWatcher
             _init = true;
             var ctsServerFeedback = new CancellationTokenSource();
             // The first check runs immediately, then every 14400 s (4 h) while Active.
-            RT(() =>
+            RunRepeatedly(() =>
             {
                 UpdateServerFeedback();
             }, 14400, ctsServerFeedback.Token);
@@ -210,7 +210,7 @@ namespace FlexNetWatcher
             var ctsGtsSatellites = new CancellationTokenSource();
             // GtsCheckInterval is re-read on every pass, so a changed interval takes effect after
             // the current wait.
-            RTGts(() =>
+            RunRepeatedlyGts(() =>
             {
                 UpdateGtsSatellites();
             }, ctsGtsSatellites.Token);
@@ -371,7 +371,7 @@ namespace FlexNetWatcher
             ServerHasWarning = Servers.Any(x => x.Failure && !string.IsNullOrWhiteSpace(x.URL));
         }
 
-        private static void RT(Action action, int seconds, CancellationToken token)
+        private static void RunRepeatedly(Action action, int seconds, CancellationToken token)
         {
             if (action == null)
             {
@@ -393,7 +393,7 @@ namespace FlexNetWatcher
             });
         }
 
-        private void RTGts(Action action, CancellationToken token)
+        private void RunRepeatedlyGts(Action action, CancellationToken token)
         {
             if (action == null)
             {
