@@ -1,6 +1,4 @@
-using System.Security.Cryptography;
 using System.Windows;
-using System.Windows.Threading;
 
 namespace FlexNetWatcher
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.Security.Cryptography;
 using System.Windows.Data;
 
 namespace FlexNetWatcher
@@ -12,12 +11,11 @@ namespace FlexNetWatcher
         /// <summary>
         /// Non-bool input, including null, converts to true.
         /// </summary>
-        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             if (!(value is bool))
                 return true;
-            bool b = (bool)value;
-            return !b;
+            return !(bool)value;
         }
 
         /// <summary>
